@@ -216,9 +216,8 @@ class LodFile
                  // The high address is taken from the last range only, so the returned length
                  // assumes the last range ends highest.
                  absHighAddress = range.baseAddress;
-                 // This is a byte offset built from a word difference, not times three, so ranges
-                 // are placed densely only when they touch.
-                 ms.Seek(range.baseAddress - lowBase, SeekOrigin.Begin);
+                 // Each word takes 3 bytes, so the byte offset is three times the word difference.
+                 ms.Seek((range.baseAddress - lowBase) * 3, SeekOrigin.Begin);
 
                  for (index = 0; index < range.codeLen; index++)
                  {

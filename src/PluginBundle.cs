@@ -280,8 +280,7 @@ public class PluginBundle
 
             codeMemory = new MemoryStream(codeMemoryBuffer);
 
-            // Version words are stored here as major, minor, patch, while ReadCode fills the same
-            // array as patch, minor, major.
+            // Version words are stored as major, minor, patch, as ReadCode fills them.
             this.CodeVersion[0] = GetWordFromCodeBinary(DspCodeHeader.VersionMajor);
             this.CodeVersion[1] = GetWordFromCodeBinary(DspCodeHeader.VersionMinor);
             this.CodeVersion[2] = GetWordFromCodeBinary(DspCodeHeader.VersionPatch);
@@ -483,10 +482,10 @@ public class PluginBundle
 
         this.CodeId = GetWordFromCodeBinary(PluginBundle.DspCodeHeader.CodeId);
 
-        // Index 0 receives the patch word and index 2 the major word here.
-        this.CodeVersion[0] = GetWordFromCodeBinary(PluginBundle.DspCodeHeader.VersionPatch);
+        // Index 0 receives the major word and index 2 the patch word, as in LoadBinaryFile.
+        this.CodeVersion[0] = GetWordFromCodeBinary(PluginBundle.DspCodeHeader.VersionMajor);
         this.CodeVersion[1] = GetWordFromCodeBinary(PluginBundle.DspCodeHeader.VersionMinor);
-        this.CodeVersion[2] = GetWordFromCodeBinary(PluginBundle.DspCodeHeader.VersionMajor);
+        this.CodeVersion[2] = GetWordFromCodeBinary(PluginBundle.DspCodeHeader.VersionPatch);
 
         this.MaximumLoopCount = GetWordFromCodeBinary(PluginBundle.DspCodeHeader.MaximumLoopCount);
     }

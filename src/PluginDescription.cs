@@ -592,6 +592,7 @@ public class PluginDescription
         {
             userPluginMemory.Write("startWord", (int)Constants.PluginUserDescriptionStartWord);
             userPluginMemory.Write("pluginId", PluginId);
+            userPluginMemory.Write("pluginVersion", PluginVersion);
             userPluginMemory.Write("name", Name);
             userPluginMemory.Write("longName", LongName);
             userPluginMemory.Write("channelMode", ChannelMode);

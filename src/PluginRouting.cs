@@ -129,7 +129,7 @@ class PluginRouting : IComparable<PluginRouting>
 
              default:
                  nodeTypeMemory = DspParameter.ParameterType.NONE;
-                 throw new PluginException("Unknown nodeTypeMemory value '" + route["loopTypeMemory"].ToString() + "'.");
+                 throw new PluginException("Unknown nodeTypeMemory value '" + route["nodeTypeMemory"].ToString() + "'.");
 
          }
 
@@ -149,7 +149,7 @@ class PluginRouting : IComparable<PluginRouting>
 
              default:
                  nodeAddressMemory = DspParameter.ParameterType.NONE;
-                 throw new PluginException("Unknown 'nodeAddressMemory' type '" + route["loopAddressMemory"].ToString() + "'.");
+                 throw new PluginException("Unknown 'nodeAddressMemory' type '" + route["nodeAddressMemory"].ToString() + "'.");
 
          }
 

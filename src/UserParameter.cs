@@ -169,7 +169,7 @@ class UserParameter : IComparable<UserParameter>
 
     public MemoryStream GetValueArrayMemoryStream()
     {
-        valueMemory.Seek(0, SeekOrigin.Begin);
+        valueMemory?.Seek(0, SeekOrigin.Begin);
         return valueMemory;
     }
 
@@ -218,7 +218,7 @@ class UserParameter : IComparable<UserParameter>
         }
 
         parameterMemory.Write("pudrelLabelOffset", pluginDescriptionRelativeOffset);
-        valueMemory.Seek(0, SeekOrigin.Begin);
+        valueMemory?.Seek(0, SeekOrigin.Begin);
         return valueMemory;
     }
 

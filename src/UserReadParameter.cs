@@ -123,7 +123,7 @@ class UserReadParameter : IComparable<UserReadParameter>
 
     public MemoryStream GetValueArrayMemoryStream()
     {
-        valueMemory.Seek(0, SeekOrigin.Begin);
+        valueMemory?.Seek(0, SeekOrigin.Begin);
         return valueMemory;
     }
 
@@ -170,7 +170,7 @@ class UserReadParameter : IComparable<UserReadParameter>
             parameterMemory.Write("pudrelLabelOffset", 0);
         }
 
-        valueMemory.Seek(0, SeekOrigin.Begin);
+        valueMemory?.Seek(0, SeekOrigin.Begin);
         return valueMemory;
     }
 
