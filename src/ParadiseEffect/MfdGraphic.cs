@@ -110,13 +110,13 @@ namespace ParadiseEffect
             // Paths are relative to the process working directory.
             if (this.directory.Length > 0)
             {
-                bitmapDirectory = ".\\" + this.directory;
+                bitmapDirectory = "." + Path.DirectorySeparatorChar + this.directory;
                 if (!Directory.Exists(bitmapDirectory))
                     throw new ParadiseEffect.PluginException("Bitmap directory '" + bitmapDirectory + "' doesn't exist.");
             }
             else
             {
-                bitmapDirectory = ".\\";
+                bitmapDirectory = "." + Path.DirectorySeparatorChar;
             }
 
             // Numbering must run without gaps from 00. With prefix00 and prefix02 present, the
@@ -124,7 +124,7 @@ namespace ParadiseEffect
             do
             {
                 fileName.Length = 0;
-                fileName.AppendFormat("{0}\\{1}{2:D2}.bmp", bitmapDirectory, this.filePrefix, imageCount);
+                fileName.AppendFormat("{0}{3}{1}{2:D2}.bmp", bitmapDirectory, this.filePrefix, imageCount, Path.DirectorySeparatorChar);
                 if (fileExists = File.Exists(fileName.ToString()))
                     imageCount++;
             } 
@@ -153,7 +153,7 @@ namespace ParadiseEffect
             string imagePrefix;
 
             if (this.directory.Length > 0)
-                imagePrefix = this.directory + @"\";
+                imagePrefix = this.directory + Path.DirectorySeparatorChar;
             else
                 imagePrefix = string.Empty;
 
