@@ -108,7 +108,7 @@ public class AllocationRequest : IComparable<AllocationRequest>
         int compareLength = allocationToCompare.x.length;
 
         // When global memory is linked, its X length is added and the stricter alignment is used,
-        // since both must be placed together.
+        // so the request sorts as if its linked memory were one block.
         if (this.globalLinked == true)
         {
             thisModulo = Math.Max(this.x.modulo, this.globalX.modulo);

@@ -170,7 +170,7 @@ class DspParameter : IComparable<DspParameter>
         int temp = 0;
         int temp441 = 0;
 
-        rows = parameterTable.Select("type1 IS NOT NULL AND type1 <> ''");
+        rows = parameterTable.Select("type" + parameterSet + " IS NOT NULL AND type" + parameterSet + " <> ''");
 
         if (rows.Length > 0)
         {
@@ -237,7 +237,7 @@ class DspParameter : IComparable<DspParameter>
                     temp441 = val;
                 }
 
-                if (parameterTable.Rows[i]["default"].ToString().Length > 0)
+                if (parameterTable.Columns.Contains("default") && parameterTable.Rows[i]["default"].ToString().Length > 0)
                 {
                     defaultSetting = i;
                 }
@@ -260,7 +260,7 @@ class DspParameter : IComparable<DspParameter>
         }
         else
         {
-            throw new PluginException("Missing parameter type definition row in csv file for parameterId " + this.parameterId);
+            throw new PluginException("Missing parameter type definition row in csv file for parameterId " + parameterId);
         }
     }
 
@@ -284,7 +284,7 @@ class DspParameter : IComparable<DspParameter>
         defaultSetting = -1;
         for (int i = 0; i < parameterTable.Rows.Count && defaultSetting < 0; i++)
         {
-            if (parameterTable.Rows[i]["default"].ToString().Length > 0)
+            if (parameterTable.Columns.Contains("default") && parameterTable.Rows[i]["default"].ToString().Length > 0)
             {
                 defaultSetting = i;
             }

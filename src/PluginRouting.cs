@@ -199,9 +199,13 @@ class PluginRouting : IComparable<PluginRouting>
          {
              val = -1;
          }
-         else
+         else if (RouteOrder() > compareTo.RouteOrder())
          {
              val = 1;
+         }
+         else
+         {
+             val = 0;
          }
 
          return val;

@@ -49,6 +49,7 @@ public class SlotPluginAllocation
 
         DspMemorySpace globalXMemory;
         DspMemorySpace globalYMemory;
+        DspMemorySpace globalLinkedMemory;
 
         int iteratorIndex;
 
@@ -231,8 +232,8 @@ public class SlotPluginAllocation
                     success = true;
                     memorySpace.MarkInUse(address, requirements.length);
 
-                    // Local unlinked X and Y blocks also mark the linked space, so later linked
-                    // requests avoid addresses already used in either space.
+                    // Unlinked X and Y blocks also mark the linked space, so later linked requests
+                    // avoid addresses already used in either space.
                     if (linkedMemorySpace != null)
                         linkedMemorySpace.MarkInUse(address, requirements.length);
                 }
@@ -245,7 +246,7 @@ public class SlotPluginAllocation
         //-------------------------------------------------------------------
         //
         //-------------------------------------------------------------------
-        private bool AllocateLinkedMemoryRequest(AllocationMemoryRequirements xRequirements, AllocationMemoryRequirements yRequirements)
+        private bool AllocateLinkedMemoryRequest(DspMemorySpace xMemorySpace, DspMemorySpace yMemorySpace, DspMemorySpace linkedMemorySpace, AllocationMemoryRequirements xRequirements, AllocationMemoryRequirements yRequirements)
         {
             bool success = false;
             int start;
@@ -256,24 +257,24 @@ public class SlotPluginAllocation
             // their own length below.
             int linkedLength = Math.Min(xRequirements.length, yRequirements.length);
 
-            linkedMemory.ResetGetNextFreeAddress();
-            while (!success && linkedMemory.HasNextFreeAddress())
+            linkedMemorySpace.ResetGetNextFreeAddress();
+            while (!success && linkedMemorySpace.HasNextFreeAddress())
             {
-                linkedMemory.GetNextFreeAddress(out start, out length);
+                linkedMemorySpace.GetNextFreeAddress(out start, out length);
 
                 address = xRequirements.GetAlignedAddress(start);
 
 
-                if (linkedMemory.IsFree(address, linkedLength))
+                if (linkedMemorySpace.IsFree(address, linkedLength))
                 {
-                    if (xMemory.IsFree(address, xRequirements.length) && yMemory.IsFree(address, yRequirements.length))
+                    if (xMemorySpace.IsFree(address, xRequirements.length) && yMemorySpace.IsFree(address, yRequirements.length))
                     {
                         success = true;
-                        xMemory.MarkInUse(address, xRequirements.length);
-                        yMemory.MarkInUse(address, yRequirements.length);
+                        xMemorySpace.MarkInUse(address, xRequirements.length);
+                        yMemorySpace.MarkInUse(address, yRequirements.length);
                         // The linked space reserves the longer of the two lengths, since both
                         // address ranges start at the same address.
-                        linkedMemory.MarkInUse(address, Math.Max(xRequirements.length, yRequirements.length));
+                        linkedMemorySpace.MarkInUse(address, Math.Max(xRequirements.length, yRequirements.length));
                     }
                 }
 
@@ -320,6 +321,7 @@ public class SlotPluginAllocation
 
             globalXMemory = new DspMemorySpace(globalMemory);
             globalYMemory = new DspMemorySpace(globalMemory);
+            globalLinkedMemory = new DspMemorySpace(globalMemory);
 
 
             foreach (AllocationRequest allocation in allocations)
@@ -328,7 +330,7 @@ public class SlotPluginAllocation
                 {
                     // Once one step fails, the rest are skipped but the loop still runs through
                     // every request.
-                    if (success) success = AllocateLinkedMemoryRequest(allocation.x, allocation.y);
+                    if (success) success = AllocateLinkedMemoryRequest(xMemory, yMemory, linkedMemory, allocation.x, allocation.y);
                 }
                 else
                 {
@@ -338,14 +340,12 @@ public class SlotPluginAllocation
 
                 if (allocation.globalLinked)
                 {
-                    // Global linked requests go through the local linked and X/Y spaces, not the
-                    // global ones.
-                    if (success) success = AllocateLinkedMemoryRequest(allocation.globalX, allocation.globalY);
+                    if (success) success = AllocateLinkedMemoryRequest(globalXMemory, globalYMemory, globalLinkedMemory, allocation.globalX, allocation.globalY);
                 }
                 else
                 {
-                    if (success) success = AllocateMemoryRequest(globalXMemory, null, allocation.globalX);
-                    if (success) success = AllocateMemoryRequest(globalYMemory, null, allocation.globalY);
+                    if (success) success = AllocateMemoryRequest(globalXMemory, globalLinkedMemory, allocation.globalX);
+                    if (success) success = AllocateMemoryRequest(globalYMemory, globalLinkedMemory, allocation.globalY);
                 }
 
 

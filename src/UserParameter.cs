@@ -116,7 +116,7 @@ class UserParameter : IComparable<UserParameter>
                         values.Add("");
                     }
 
-                    if (parameterTable.Rows[i]["default"].ToString().Length > 0)
+                    if (parameterTable.Columns.Contains("default") && parameterTable.Rows[i]["default"].ToString().Length > 0)
                     {
                         // When several rows are marked default, the last one wins because later
                         // rows overwrite this.
@@ -156,7 +156,7 @@ class UserParameter : IComparable<UserParameter>
         }
         else
         {
-            throw new PluginException("Missing parameter type definition row in csv file for parameterId " + this.parameterId);
+            throw new PluginException("Missing parameter type definition row in csv file for parameterId " + parameterId);
         }
 
     }

@@ -110,7 +110,7 @@ class UserReadParameter : IComparable<UserReadParameter>
         }
         else
         {
-            throw new PluginException("Missing parameter type definition row in csv file for parameterId " + this.parameterId);
+            throw new PluginException("Missing parameter type definition row in csv file for parameterId " + parameterId);
         }
 
     }

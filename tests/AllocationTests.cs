@@ -30,6 +30,11 @@ public class AllocationTests
         int[] large = BundleSource.HeaderWords(9, 1, 0, 0);
         large[(int)Header.XMemLengthBase] = 4000;
         BundleSource.Build(folder, "large", large, 20);
+        int[] global = BundleSource.HeaderWords(11, 1, 0, 0);
+        global[(int)Header.GlobalXMemLengthBase] = 0x2000;    // more than the local X space
+        global[(int)Header.GlobalYMemLengthBase] = 0x2000;
+        global[(int)Header.GlobalXYLink] = 1;
+        BundleSource.Build(folder, "global", global, 30);
         var slot = new SlotPluginAllocation(folder, SlotPluginAllocation.ResourceType.KFX);
 
         slot.Add(1, 10, 2);
@@ -48,6 +53,9 @@ public class AllocationTests
         slot.DeleteAll();
         Assert.Equal(0, Utilization(slot));
         Assert.Empty(AllocationIds(slot));
+
+        slot.Add(4, 30, 1);
+        Assert.Equal(25, Utilization(slot));          // linked global memory: 0x2000 of 0x8000 global words
     }
 
     [Fact]

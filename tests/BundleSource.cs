@@ -22,8 +22,8 @@ static class BundleSource
 
     public const string DelayCsv =
         "type1,offset1,loopMultiplier1,val1,type2,offset2,loopMultiplier2,val2,default,label\n" +
-        "XMEM,0x20,1,1,YMEM,0x21,1,2,x,\n" +
-        ",,,3,,,,4,,\n";
+        "XMEM,0x20,1,1,,,,2,x,\n" +
+        ",,,3,YMEM,0x21,1,4,,\n";
 
     public const string MeterCsv =
         "type1,offset1,loopMultiplier1,val1,default,label\n" +

@@ -45,6 +45,9 @@ public class BundleTests
         Assert.Equal(1, Short(file, dsp + 16));
         Assert.Equal(new byte[] { 1, 2, 1, 3 }, file.Skip(dsp + 26).Take(4));    // in, left sorts before right: XMEM, YMEM
         Assert.Equal(4, Short(file, dsp + 20));     // level, delay and its two hidden parameters
+        int hidden2 = dsp + Short(file, dsp + 18) + 3 * 16;
+        Assert.Equal(3, file[hidden2 + 3]);         // the second hidden parameter takes YMEM and 0x21 from its own type row
+        Assert.Equal(0x21, Short(file, hidden2 + 12));
         Assert.Equal(1, Short(file, dsp + 24));
 
         int userTable = Short(file, 12);

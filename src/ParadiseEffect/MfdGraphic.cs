@@ -175,7 +175,7 @@ namespace ParadiseEffect
                     // -h hexidecimal values -r row count -s starting bitmap -i inputFile
                     commandArgs.AppendFormat("-a -b -h -r {0} -s {1} -i \"{2}.bmp\"", this.rowCount, this.startRow, fileNameBuilder.ToString().Replace("\"", string.Empty));
 
-                    Process programProcess = new Process();
+                    using Process programProcess = new Process();
                     programProcess.StartInfo.FileName = "bmpconvert.exe";
                     programProcess.StartInfo.Arguments = commandArgs.ToString();
                     programProcess.StartInfo.CreateNoWindow = true;
@@ -184,7 +184,10 @@ namespace ParadiseEffect
                     // missing output then surfaces when the .bin is opened.
                     bool exited = programProcess.WaitForExit(10000);    // Wait for exit 10 seconds, otherwise assume hung
                     if (!exited)
+                    {
+                        programProcess.Kill();
                         throw new ParadiseEffect.PluginException("bmpconvert failed.");
+                    }
                     
                     // Open the resulting binary and load it into bitmapData
                     fileNameBuilder.Append(".bin");
