@@ -234,8 +234,7 @@ public class SlotPluginAllocation
 
                     // Unlinked X and Y blocks also mark the linked space, so later linked requests
                     // avoid addresses already used in either space.
-                    if (linkedMemorySpace != null)
-                        linkedMemorySpace.MarkInUse(address, requirements.length);
+                    linkedMemorySpace.MarkInUse(address, requirements.length);
                 }
 
             }
