@@ -82,12 +82,12 @@ public class SlotPluginAllocation
             AllocationRequest allocationRequest;
             long maxLoops;
 
-            int xMemoryRequired;
-            int yMemoryRequired;
-            int processorsRequired;
-            bool linked;
+            int loopsPerTask;
+            int workloadBase;
+            int workloadLoopScale;
+            bool tasksByLooping;
 
-            bundles.GetPluginAttributes(pluginId, out linked, out xMemoryRequired, out yMemoryRequired, out processorsRequired, out maxLoops);
+            bundles.GetPluginAttributes(pluginId, out tasksByLooping, out loopsPerTask, out workloadBase, out workloadLoopScale, out maxLoops);
 
             // Rejects the request before it is stored, so a bad loop count leaves the current
             // placement untouched.
@@ -410,12 +410,12 @@ public class SlotPluginAllocation
             int multiplier;
             int fixedWorkload;
             long maxLoopCount;
-            bool linked;
-            int loadX;
+            bool tasksByLooping;
+            int loopsPerTask;
 
             foreach (AllocationRequest allocationRequest in allocations)
             {
-                bundles.GetPluginAttributes(allocationRequest.pluginId, out linked, out loadX, out fixedWorkload, out multiplier, out maxLoopCount);
+                bundles.GetPluginAttributes(allocationRequest.pluginId, out tasksByLooping, out loopsPerTask, out fixedWorkload, out multiplier, out maxLoopCount);
 
                 // Uses the third and fourth plugin attributes as fixed load and per-loop
                 // multiplier.
