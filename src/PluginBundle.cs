@@ -329,7 +329,7 @@ public class PluginBundle
         InitKeilFormat();
 
         headerMemory.Write("bundleStartWord", (int)HeaderConstants.StartWord);
-        headerMemory.Write("bundleFormatVersion", 0);
+        headerMemory.Write("bundleFormatVersion", (int)HeaderConstants.FormatVersion);
 
         // The code block starts directly after the header, so its offset equals the header length
         // in bytes.

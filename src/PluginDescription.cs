@@ -28,7 +28,7 @@ public class PluginDescription
 {
     /// <summary>
     /// The two start words mark the beginning of each descriptor image. The bundle constructor
-    /// checks them against the same literal values, so a change here must be made there too.
+    /// checks them when it reads the images back.
     /// </summary>
     private enum Constants
     {
@@ -180,7 +180,7 @@ public class PluginDescription
             dspPluginMemory.Write(data, 0, (int)dspPluginMemory.Length);
             ushort startWord;
             dspPluginMemory.Read("pluginStartWord", out startWord);
-            if(startWord != 0x6450)
+            if(startWord != (int)Constants.PluginDspDescriptionStartWord)
             {
                 throw new PluginException(string.Format("Invalid dsp plugin description, invalid start word {0}.", startWord));
             }
@@ -201,7 +201,7 @@ public class PluginDescription
             ByteArray.ReadFromStream(reader, data);
             userPluginMemory.Write(data, 0, (int)userPluginMemory.Length);
             userPluginMemory.Read("startWord", out startWord);
-            if(startWord != 0x6455)
+            if(startWord != (int)Constants.PluginUserDescriptionStartWord)
             {
                 throw new PluginException(string.Format("Invalid user plugin description, invalid start word {0}.", startWord));
             }

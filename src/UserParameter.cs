@@ -20,7 +20,7 @@ class UserParameter : IComparable<UserParameter>
         /// Written first in every descriptor so the reader can recognise the start of a user
         /// parameter record.
         /// </summary>
-        UserParameterDescriptionStartWord = 28757
+        UserParameterDescriptionStartWord = 0x7055
     }
 
     private enum MfdScreenType

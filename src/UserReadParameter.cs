@@ -16,7 +16,7 @@ class UserReadParameter : IComparable<UserReadParameter>
         /// Written first in every descriptor so the reader can recognise a user read parameter
         /// record.
         /// </summary>
-        UserReadParameterStartWord = 29269,
+        UserReadParameterStartWord = 0x7255,
         ParameterMaxValueLabelLen = 8
     }
 

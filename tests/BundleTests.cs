@@ -55,7 +55,7 @@ public class BundleTests
         Assert.Equal(0x6455, Short(file, user));
         Assert.Equal(1, Short(file, user + 56));    // only level has labels
         int parameter = user + Short(file, user + 58);
-        Assert.Equal(28757, Short(file, parameter));
+        Assert.Equal(0x7055, Short(file, parameter));
         Assert.Equal("Level", Encoding.ASCII.GetString(file, parameter + 3, 5));
         int labels = user + Short(file, parameter + 20);
         Assert.Equal("Off\0\0\0\0\0Half\0\0\0\0Full\0\0\0\0", Encoding.ASCII.GetString(file, labels, 24));

@@ -83,7 +83,7 @@ namespace ParadiseEffect
             this.InitKeilFormat();
 
             // Write whatever we know immediately
-            this.mfdTableEntry.Write("startWord", 25677);
+            this.mfdTableEntry.Write("startWord", 0x644D);
             // These are BYTE fields, so each value keeps only its low 8 bits.
             this.mfdTableEntry.Write("resourceId", this.resourceId);
             this.mfdTableEntry.Write("screenCount", this.bitmapScreenCount);
