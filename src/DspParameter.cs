@@ -167,8 +167,8 @@ class DspParameter : IComparable<DspParameter>
         int val441;
         int val48;
         int val;
-        int temp = 0;
-        int temp441 = 0;
+        int lastDifference = 0;
+        int previousValue = 0;
 
         rows = parameterTable.Select("type" + parameterSet + " IS NOT NULL AND type" + parameterSet + " <> ''");
 
@@ -221,10 +221,11 @@ class DspParameter : IComparable<DspParameter>
                     DspParameterValue p = new DspParameterValue(val441, val48);
                     values.Add(p);
                     if (p.Signed) readValueSigned = true;
-                    // temp ends up holding only the difference between the last two rows, which is
-                    // what sets readValueDecreasing below. For example, rows 5, 9, 7 give -2.
-                    temp = val441 - temp441;
-                    temp441 = val441;
+                    // lastDifference ends up holding only the difference between the last two
+                    // rows, which is what sets readValueDecreasing below. For example, rows 5, 9, 7
+                    // give -2.
+                    lastDifference = val441 - previousValue;
+                    previousValue = val441;
                 }
                 else
                 {
@@ -233,8 +234,8 @@ class DspParameter : IComparable<DspParameter>
                     values.Add(p);
 
                     if (p.Signed) readValueSigned = true;
-                    temp = val - temp441;
-                    temp441 = val;
+                    lastDifference = val - previousValue;
+                    previousValue = val;
                 }
 
                 if (parameterTable.Columns.Contains("default") && parameterTable.Rows[i]["default"].ToString().Length > 0)
@@ -243,7 +244,7 @@ class DspParameter : IComparable<DspParameter>
                 }
             }
 
-            if (!(temp >= 0)) readValueDecreasing = true;
+            if (!(lastDifference >= 0)) readValueDecreasing = true;
 
             // Write parameters must have a default row. A read parameter that has one becomes
             // READ_AND_SET instead.

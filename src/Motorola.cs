@@ -12,16 +12,16 @@ public static class Motorola
     {
         int count;
         byte[] intel;
-        byte[] mototola = new byte[3];
+        byte[] motorola = new byte[3];
 
         intel = Hex.HexToBytes(word, out count);
 
         // Reverses the first three parsed bytes; a word that parses to fewer than three bytes
         // throws an index exception.
-        mototola[0] = intel[2];
-        mototola[1] = intel[1];
-        mototola[2] = intel[0];
-        return mototola;
+        motorola[0] = intel[2];
+        motorola[1] = intel[1];
+        motorola[2] = intel[0];
+        return motorola;
 
     }
 

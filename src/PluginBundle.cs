@@ -178,8 +178,7 @@ public class PluginBundle
         {
             throw new PluginException("Missing 'plugins' section in XML file.");
         }
-        bool allFilesExist = File.Exists(codeFileName);
-        if (!allFilesExist)
+        if (!File.Exists(codeFileName))
             throw new PluginException("Can't find code file '" + codeFileName + "'.");
 
         // load code
@@ -468,11 +467,10 @@ public class PluginBundle
     /// </summary>
     private void ReadCode()
     {
-        byte[] buffer = new byte[3];
         LodFile codeFile = new LodFile(codeFileName);
         
-        int adr_start, adr_end;
-        codeMemory = codeFile.GetPMemoryStream(out adr_start, out adr_end, true);
+        int codeStart, codeLength;
+        codeMemory = codeFile.GetPMemoryStream(out codeStart, out codeLength, true);
 
         // An empty code memory means the code file held no usable program memory data.
         if (codeMemory.Length == 0)

@@ -178,20 +178,19 @@ public class PluginDescription
             // The raw bytes are loaded into the header stream so the named fields can be decoded
             // from them.
             dspPluginMemory.Write(data, 0, (int)dspPluginMemory.Length);
-            ushort startWord;
-            dspPluginMemory.Read("pluginStartWord", out startWord);
-            if(startWord != (int)Constants.PluginDspDescriptionStartWord)
+            ushort wordField;
+            dspPluginMemory.Read("pluginStartWord", out wordField);
+            if(wordField != (int)Constants.PluginDspDescriptionStartWord)
             {
-                throw new PluginException(string.Format("Invalid dsp plugin description, invalid start word {0}.", startWord));
+                throw new PluginException(string.Format("Invalid dsp plugin description, invalid start word {0}.", wordField));
             }
 
-            // startWord is reused as a plain ushort buffer for the remaining fields. PluginId and
-            // LoopsPerTask come from the DSP image; version, channel mode and names come from the
-            // user image.
-            dspPluginMemory.Read("pluginId", out startWord);
-            PluginId = startWord;
-            dspPluginMemory.Read("loopsPerTask", out startWord);
-            LoopsPerTask = startWord;
+            // PluginId and LoopsPerTask come from the DSP image; version, channel mode and names
+            // come from the user image.
+            dspPluginMemory.Read("pluginId", out wordField);
+            PluginId = wordField;
+            dspPluginMemory.Read("loopsPerTask", out wordField);
+            LoopsPerTask = wordField;
 
             // read in user plugin
             data = new byte[(int)userPluginMemory.Length];
@@ -200,13 +199,13 @@ public class PluginDescription
                         SeekOrigin.Begin);
             ByteArray.ReadFromStream(reader, data);
             userPluginMemory.Write(data, 0, (int)userPluginMemory.Length);
-            userPluginMemory.Read("startWord", out startWord);
-            if(startWord != (int)Constants.PluginUserDescriptionStartWord)
+            userPluginMemory.Read("startWord", out wordField);
+            if(wordField != (int)Constants.PluginUserDescriptionStartWord)
             {
-                throw new PluginException(string.Format("Invalid user plugin description, invalid start word {0}.", startWord));
+                throw new PluginException(string.Format("Invalid user plugin description, invalid start word {0}.", wordField));
             }
-            userPluginMemory.Read("pluginVersion", out startWord);
-            PluginVersion = startWord;
+            userPluginMemory.Read("pluginVersion", out wordField);
+            PluginVersion = wordField;
             byte byteField;
             userPluginMemory.Read("channelMode", out byteField);
             ChannelMode = byteField;

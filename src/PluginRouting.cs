@@ -96,8 +96,8 @@ class PluginRouting : IComparable<PluginRouting>
          }
 
          // Unlike "type", "use" is not trimmed, so spaces around it fail the match.
-         string userString = route["use"].ToString().ToUpper();
-         switch (userString)
+         string useString = route["use"].ToString().ToUpper();
+         switch (useString)
          {
              case "MONO":
                  routeUse = RouteUse.MONO;

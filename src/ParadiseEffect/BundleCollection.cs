@@ -289,7 +289,7 @@ namespace ParadiseEffect
 
             // Any nonzero header word counts as linked. The Y query reads the same XYLink word, so
             // X and Y always report the same flag.
-            xyLink = bundle.GetWordFromCodeBinary(PluginBundle.DspCodeHeader.XYLink) == 0 ? false : true;
+            xyLink = bundle.GetWordFromCodeBinary(PluginBundle.DspCodeHeader.XYLink) != 0;
         }
 
         /// <summary>
@@ -334,7 +334,7 @@ namespace ParadiseEffect
             offset = memBase + ((multiplier * loopCount) >> shift - 1);
 
             // Shares the XYLink word with the X query.
-            xyLink = bundle.GetWordFromCodeBinary(PluginBundle.DspCodeHeader.XYLink) == 0 ? false : true;
+            xyLink = bundle.GetWordFromCodeBinary(PluginBundle.DspCodeHeader.XYLink) != 0;
         }
 
         /// <summary>
@@ -378,7 +378,7 @@ namespace ParadiseEffect
             offset = memBase + ((multiplier * loopCount) >> shift - 1);
 
             // Global regions use GlobalXYLink, which is separate from the local XYLink word.
-            xyLink = bundle.GetWordFromCodeBinary(PluginBundle.DspCodeHeader.GlobalXYLink) == 0 ? false : true;
+            xyLink = bundle.GetWordFromCodeBinary(PluginBundle.DspCodeHeader.GlobalXYLink) != 0;
         }
 
         /// <summary>
@@ -421,7 +421,7 @@ namespace ParadiseEffect
             offset = memBase + ((multiplier * loopCount) >> shift - 1);
 
             // Shares GlobalXYLink with the global X query.
-            xyLink = bundle.GetWordFromCodeBinary(PluginBundle.DspCodeHeader.GlobalXYLink) == 0 ? false : true;
+            xyLink = bundle.GetWordFromCodeBinary(PluginBundle.DspCodeHeader.GlobalXYLink) != 0;
         }
 
         /// <summary>
