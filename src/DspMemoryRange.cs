@@ -2,7 +2,7 @@ using System;
 
 
 /// <summary>
-/// Summary description for MemoryRange.
+/// One run of code words from a load file, starting at baseAddress.
 /// </summary>
 class DspMemoryRange : IComparable<DspMemoryRange>
  {

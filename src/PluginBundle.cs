@@ -550,8 +550,8 @@ public class PluginBundle
         headerMemory.AddField("brelCodeOffset", KeilType.SHORT);
         headerMemory.AddField("codeLen", KeilType.SHORT);
 
-        // This one-byte field makes the header an odd number of bytes, so the sections after it
-        // are not 2-byte aligned.
+        // The SHORT after this one-byte field starts at the next even offset, so the header is 28
+        // bytes long.
         headerMemory.AddField("tasksByLooping", KeilType.BYTE);
 
         headerMemory.AddField("brelPluginUserTableOffset", KeilType.SHORT);

@@ -11,7 +11,7 @@ namespace ParadiseEffect
     /// </summary>
     public class BundleCollection
     {
-        // Note: <pluginId, pluginBundle>
+        // Note: <codeId, pluginBundle>
         private Dictionary<int, PluginBundle> bundles;
         // Note: <pluginId, pluginDescription>
         private Dictionary<int, PluginDescription> plugins;

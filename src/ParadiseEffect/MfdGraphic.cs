@@ -61,10 +61,11 @@ namespace ParadiseEffect
         }
 
         /// <summary>
-        /// Sets the bitmap offset in the memory table, needs to be called by MfdGraphicFile.cs
-        /// after memory structure is been processed and offsets calculated
+        /// Sets the bitmap offset in the memory table, needs to be called by
+        /// PluginBundle.WriteBinaryFile after memory structure is been processed and offsets
+        /// calculated
         /// </summary>
-        /// <param name="offset">The offset to the data from the start of the memory file</param>
+        /// <param name="offset">The offset to the data from the start of the MFD section</param>
         public void SetBitmapMemoryOffset(int offset)
         {
             // GenerateTableEntryMemoryStream must have run first. The field is SHORT, so only the
