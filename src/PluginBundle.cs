@@ -274,7 +274,7 @@ public class PluginBundle
 
             byte[] codeMemoryBuffer = new byte[codeLen];
 
-            file.Seek((long)brelCodeOffset, System.IO.SeekOrigin.Begin);
+            file.Seek(brelCodeOffset, System.IO.SeekOrigin.Begin);
             ByteArray.ReadFromStream(file, codeMemoryBuffer);
 
             codeMemory = new MemoryStream(codeMemoryBuffer);

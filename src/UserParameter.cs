@@ -182,7 +182,7 @@ class UserParameter : IComparable<UserParameter>
         parameterMemory = new KeilMemoryStream();
         InitUserParameterKeilFormat();
 
-        parameterMemory.Write("startWord", (int)(Constants.UserParameterDescriptionStartWord));
+        parameterMemory.Write("startWord", (int)Constants.UserParameterDescriptionStartWord);
         parameterMemory.Write("parameterId", parameterId);
         parameterMemory.Write("name", name);
         parameterMemory.Write("shortName", shortName);
